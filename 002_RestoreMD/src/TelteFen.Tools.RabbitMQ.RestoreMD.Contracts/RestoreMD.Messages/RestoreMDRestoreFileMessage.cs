@@ -1,0 +1,7 @@
+namespace RestoreMD.Messages;
+
+using Wolverine.Attributes;
+
+[MessageIdentity( "RestoreMD.Messages.RestoreMDRestoreFileMessage" )]
+public record RestoreMDRestoreFileMessage( string MachineName, string SiteName,
+	string FileName, string Result, string ErrorDetail, DateTime Timestamp );
