@@ -6,6 +6,7 @@ using RestoreMD.Messages;
 using TelteFen.RabbitMQ.Utilities.Wolverine;
 using Wolverine;
 using Wolverine.ErrorHandling;
+using Wolverine.Newtonsoft;
 using Wolverine.RabbitMQ;
 
 namespace TelteFen.RabbitMQ.RestoreMD.Contracts;

@@ -1,4 +1,3 @@
-using SOLMEVIO.Tools;
 using TelteFen.Tools;
 using System;
 using System.Collections.Concurrent;
@@ -14,7 +13,6 @@ using Baksteen.Extensions.DeepCopy;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Data.SqlClient;
 using RestoreMD.Messages;
-using SOLMEVIO.Tools;
 using SlackNet;
 using SlackNet.Blocks;
 using SlackNet.WebApi;

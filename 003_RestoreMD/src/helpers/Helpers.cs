@@ -13,10 +13,6 @@ using RestoreMD.Messages;
 using Rabbit = TelteFen.RabbitMQ;
 using Serilog;
 using TelteFen.RabbitMQ.Utilities.Wolverine;
-using TelteFen.SOLMEVIO_Tools_Extensions;
-using static TelteFen.TelteFen_Tools_TSQL.T_SQL;
-using static TelteFen.TelteFen_Tools_Util;
-using static TelteFen.TelteFen_Tools_Util.ConsoleHelper;
 
 namespace RestoreMD;
 

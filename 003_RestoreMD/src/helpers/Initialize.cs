@@ -4,15 +4,9 @@ using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
-using TelteFen.SOLMEVIO_Tools_Email;
-using TelteFen.SOLMEVIO_Tools_Extensions;
 using TelteFen.RabbitMQ.Utilities.Wolverine;
 using TelteFen.RabbitMQ.RestoreMD.Contracts;
 using System.Collections.Concurrent;
-using static TelteFen.TelteFen_Tools_TSQL.T_SQL;
-using static TelteFen.TelteFen_Tools_Util;
-using static TelteFen.TelteFen_Tools_Util.ConsoleHelper;
-using static TelteFen.TelteFen_Tools_Util.Service_Pace;
 
 namespace RestoreMD;
 

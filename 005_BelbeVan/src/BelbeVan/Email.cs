@@ -21,6 +21,8 @@ namespace TelteFen.Tools
             //['html' indicator] 
             public bool IsHTML { get; set; } = true;
         }
+        //[email function address - one setting, so a run here can point it at a local stand-in]
+        public static string AzureFunctionUrl { get; set; } = Environment.GetEnvironmentVariable("EMAIL_FUNCTION_URL") ?? "https://emailfunction.example/api/SendEmails";
         #region  Send Mail
         //send mail [attachment]
         public static void SendMail(
@@ -150,7 +152,7 @@ namespace TelteFen.Tools
             if (string.IsNullOrWhiteSpace(strHTMLContent))
                 strHTMLContent = $"<html><body><pre>{strBody}</pre></body></html>";
 
-            var url = "https://emailfunction.example/api/SendEmails";
+            var url = AzureFunctionUrl;
             var key = "<FUNCTION_KEY>";
 
             try

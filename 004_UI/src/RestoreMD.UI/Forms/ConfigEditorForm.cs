@@ -159,13 +159,13 @@ internal partial class ConfigEditorForm : Form
             textBoxUnZipPath.Text             = section.Value<string>("UnZipPath") ?? String.Empty;
             textBoxZipFilePrefix.Text         = section.Value<string>("ZipFilePrefix") ?? String.Empty;
             numericDaysToRetainZipFile.Value  = Int32.TryParse(section.Value<string>("DaysToRetainZipFile"), out int daysVal)
-                ? Math.Clamp(daysVal, 1, 3650)
+                ? Math.Min(Math.Max(daysVal, 1), 3650)
                 : 21;
             textBoxRestoreSqlServer.Text      = section.Value<string>("RestoreSQLServer") ?? String.Empty;
             textBoxRestoreDatabase.Text       = section.Value<string>("RestoreDatabase") ?? String.Empty;
             textBoxStandbyUndoFile.Text       = section.Value<string>("StandbyUndoFile") ?? String.Empty;
             numericListenPort.Value           = Int32.TryParse(section.Value<string>("ListenPort"), out int portVal)
-                ? Math.Clamp(portVal, 1, 65535)
+                ? Math.Min(Math.Max(portVal, 1), 65535)
                 : 62018;
             string? sqlAuthType               = section.Value<string>("SQLAuthType");
             comboBoxSqlAuthType.SelectedItem  = String.Equals(sqlAuthType, "SQL", StringComparison.OrdinalIgnoreCase) ? "SQL" : "Domain";
@@ -394,7 +394,7 @@ internal partial class ConfigEditorForm : Form
             int percent = root.Value<int?>("Percent") ?? 0;
 
             labelProgressBlobName.Text = blobName;
-            progressBarDownload.Value = Math.Clamp(percent, 0, 100);
+            progressBarDownload.Value = Math.Min(Math.Max(percent, 0), 100);
             labelProgressDetail.Text = $"{bytesTransferred / 1048576} MB / {totalBytes / 1048576} MB ({percent}%)";
         }
         catch
