@@ -40,9 +40,9 @@ namespace RestoreMD
         {
             try
             {
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(progressFilePath));
+                System.IO.Directory.CreateDirectory(RestoreMDPaths.LogPath);
                 System.IO.File.WriteAllText(progressFilePath, Newtonsoft.Json.JsonConvert.SerializeObject(
-                    new { blobName, bytesTransferred, totalBytes, percent, lastUpdateTime = DateTime.UtcNow, isActive }));
+                    new { BlobName = blobName, BytesTransferred = bytesTransferred, TotalBytes = totalBytes, Percent = percent, LastUpdateTime = DateTime.UtcNow, IsActive = isActive }));
             }
             catch
             {

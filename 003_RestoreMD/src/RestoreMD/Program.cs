@@ -140,7 +140,7 @@ try
     await Helpers.LoaddicStatus();
     await Helpers.AddToStatusFile(DateTime.UtcNow, "Service - Started");
     Log.Warning("Started");
-    Helpers.PublishRealtimeEvent(new RestoreMD.Messages.RestoreMDServiceStartedMessage(Environment.MachineName, Helpers.dicConfig["SiteName"].ToString(), TelteFen.Tools.Util.GetAppVersionNumber(), DateTime.UtcNow));
+    app.Lifetime.ApplicationStarted.Register(() => Helpers.PublishRealtimeEvent(new RestoreMD.Messages.RestoreMDServiceStartedMessage(Environment.MachineName, Helpers.dicConfig["SiteName"].ToString(), TelteFen.Tools.Util.GetAppVersionNumber(), DateTime.UtcNow)));
     Helpers.LoadSQLConnectionString();
     _ = Task.Run(() => Initialize.MasterSchedule());
     app.Run();

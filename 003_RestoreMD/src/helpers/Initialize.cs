@@ -160,6 +160,24 @@ public static class Initialize
             addedDefaults = true;
         }
 
+        strJobName = "PostStatusToSlack";
+        if (dicSchedule.TryGetValue(strJobName, out oJob!))
+        {
+            if (!string.IsNullOrWhiteSpace(oJob.CronSchedule) && oJob.Activate)
+            {
+                RecurringJob.AddOrUpdate(strJobName, () => Processor.PostStatusToSlack(), oJob.CronSchedule, new RecurringJobOptions { TimeZone = TimeZoneInfo.Local });
+            }
+            else
+            {
+                RecurringJob.RemoveIfExists(strJobName);
+            }
+        }
+        else
+        {
+            dicSchedule.Add(strJobName, new HFJob("0 8 * * *", true));
+            addedDefaults = true;
+        }
+
         if (addedDefaults)
         {
             AppSettingsFile.Update(root => AppSettingsFile.GetOrCreateSection(root)["Jobs"] = JObject.FromObject(dicSchedule));

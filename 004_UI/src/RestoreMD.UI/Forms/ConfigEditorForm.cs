@@ -417,7 +417,8 @@ internal partial class ConfigEditorForm : Form
     private static readonly string[] KnownJobIds =
     {
         "ReadConfigFile", "SendHeartbeat", "DownloadZipFiles",
-        "ProcessLogFilesForRestore", "PruneZipDownloads", "SendStatusEmail"
+        "ProcessLogFilesForRestore", "PruneZipDownloads", "SendStatusEmail",
+        "PostStatusToSlack"
     };
 
     private static readonly Dictionary<string, string> DefaultCronByJobId = new()
@@ -428,6 +429,7 @@ internal partial class ConfigEditorForm : Form
         ["ProcessLogFilesForRestore"]  = "*/30 * * * *",
         ["PruneZipDownloads"]          = "30 5-7 * * *",
         ["SendStatusEmail"]            = "0 8 * * *",
+        ["PostStatusToSlack"]          = "0 8 * * *",
     };
 
     private void LoadSchedules()

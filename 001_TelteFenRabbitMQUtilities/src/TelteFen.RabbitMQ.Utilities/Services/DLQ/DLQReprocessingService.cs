@@ -336,6 +336,7 @@ public class DLQReprocessingService : IDisposable
                 
                 try
                 {
+                    await EnsureChannelIsOpenAsync();
                     var dlqInfo = await _channel!.QueueDeclarePassiveAsync(dlqName);
                     stats[dlqName] = new DLQInfo
                     {
