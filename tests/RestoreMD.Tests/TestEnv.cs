@@ -58,9 +58,9 @@ public static class TestEnv
             var endpoints = new List<RabbitMqEndpoint> { new("localhost", 5672, "guest", "guest") };
             _publisher = Host.CreateDefaultBuilder().ConfigureRestoreMDPublisherFull(endpoints, null, typeof(Helpers).Assembly).Build();
             await _publisher.StartAsync();
-            WolverineMessageBus.Initialize(_publisher.Services);
             Helpers.EnableRabbitMQPublishing();
         }
+        WolverineMessageBus.Initialize(_publisher.Services);
     }
 
     public static Task<IConnection> Connect() => new ConnectionFactory { HostName = "localhost", UserName = "guest", Password = "guest" }.CreateConnectionAsync();
