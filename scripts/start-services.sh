@@ -4,10 +4,11 @@
 # Azurite (Azure Blob emulator) on 127.0.0.1:10000, and Xvfb on :99 for the UI.
 set -euo pipefail
 
-if ! command -v rabbitmq-server >/dev/null || ! command -v mono >/dev/null || ! command -v Xvfb >/dev/null || ! command -v openssl >/dev/null; then
+if ! command -v rabbitmq-server >/dev/null || [ ! -f /usr/lib/mono/4.5/Facades/System.Runtime.dll ] || ! command -v Xvfb >/dev/null \
+   || [ ! -d /usr/lib/mono/gac/System.Windows.Forms ] || ! command -v openssl >/dev/null; then
   apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq rabbitmq-server mono-runtime libmono-system-windows-forms4.0-cil \
-    libmono-system-serviceprocess4.0-cil xvfb xauth openssl ca-certificates >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq rabbitmq-server mono-runtime mono-devel libmono-system-windows-forms4.0-cil \
+    libmono-system-serviceprocess4.0-cil libmono-system-xml-linq4.0-cil xvfb xauth openssl ca-certificates >/dev/null
 fi
 command -v azurite >/dev/null || npm install -g azurite >/dev/null
 
