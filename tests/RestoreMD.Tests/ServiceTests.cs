@@ -133,13 +133,13 @@ public class ServiceTests
             using var http = new HttpClient();
             var page = await http.GetStringAsync("http://127.0.0.1:62118/");
             Assert.Contains("RestoreMD", page);
-            var jobs = JObject.Parse(File.ReadAllText(Path.Combine(workDir, TestEnv.SettingsFile)))["RestoreMD"]!["Jobs"];
-            for (int i = 0; i < 100 && jobs == null; i++)
+            JToken? jobs = null;
+            for (int i = 0; i < 300 && jobs?["SendHeartbeat"] == null; i++)
             {
                 await Task.Delay(200);
-                jobs = JObject.Parse(File.ReadAllText(Path.Combine(workDir, TestEnv.SettingsFile)))["RestoreMD"]!["Jobs"];
+                try { jobs = JObject.Parse(File.ReadAllText(Path.Combine(workDir, TestEnv.SettingsFile)))["RestoreMD"]!["Jobs"]; } catch (Exception ex) when (ex is IOException or Newtonsoft.Json.JsonReaderException) { }
             }
-            Assert.NotNull(jobs);
+            Assert.Equal("*/2 * * * *", (string?)jobs?["SendHeartbeat"]?["CronSchedule"]);
         }
         finally
         {
