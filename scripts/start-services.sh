@@ -37,6 +37,12 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
   (service rabbitmq-server start >/dev/null 2>&1) || rabbitmq-server -detached
 fi
 rabbitmqctl -q await_startup --timeout 120 >/dev/null
+if ! (exec 3<>/dev/tcp/127.0.0.1/5671) 2>/dev/null; then
+  # started before the TLS configuration was written (e.g. by the package install): restart with it
+  rabbitmqctl -q stop >/dev/null 2>&1 || true
+  (service rabbitmq-server start >/dev/null 2>&1) || rabbitmq-server -detached
+  rabbitmqctl -q await_startup --timeout 120 >/dev/null
+fi
 
 if ! (exec 3<>/dev/tcp/127.0.0.1/10000) 2>/dev/null; then
   mkdir -p /tmp/azurite
