@@ -15,11 +15,11 @@ namespace RestoreMD.Tests;
 /// <summary>Shared set-up: the service's files in the working directory, its settings, and the local broker.</summary>
 public static class TestEnv
 {
-    public const string SettingsFile = @"C:\ProgramData\RestoreMD\appsettings.json";
-    public const string StatusFile = @"C:\ProgramData\RestoreMD\Logs\StatusFile.json";
-    public const string ProgressFile = @"C:\ProgramData\RestoreMD\Logs\CurrentProgress.json";
-    public const string DownloadsList = @"C:\ProgramData\RestoreMD\Logs\SuccessfulDownloads.json";
-    public const string RestoreList = @"C:\ProgramData\RestoreMD\Logs\SuccessfulRestoreLogs.json";
+    public const string SettingsFile = RestoreMDPaths.AppSettingsFilePath;
+    public const string StatusFile = RestoreMDPaths.StatusFilePath;
+    public const string ProgressFile = RestoreMDPaths.ProgressFilePath;
+    public const string DownloadsList = RestoreMDPaths.SuccessfulDownloadsLogPath;
+    public const string RestoreList = RestoreMDPaths.SuccessfulRestoreLogsPath;
 
     private static IHost? _publisher;
 
