@@ -19,7 +19,8 @@ public class ConsumerTestHandler
     public void Handle(RestoreMDPrunedMessage message)
     {
         Received.Enqueue(message);
-        throw new Newtonsoft.Json.JsonSerializationException("unreadable " + message.FileName);
+        // Only this test's message fails: pruned events left by the prune tests are consumed too.
+        if (message.FileName == "bad.zip") throw new Newtonsoft.Json.JsonSerializationException("unreadable " + message.FileName);
     }
 }
 
