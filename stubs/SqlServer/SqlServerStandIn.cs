@@ -288,8 +288,9 @@ public sealed class TdsServer : IDisposable
             using (backup)
             using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {
-                // Read in twentieths (percent_complete goes up by 5), each taking time in proportion to its size.
-                var chunk = new byte[Math.Max((int)((backup.Length + 19) / 20), 1)];
+                // Read in twentieths (percent_complete goes up by 5), each taking time in proportion to its size;
+                // at least 4 bytes, so that the first holds the whole "TAPE" of a small file.
+                var chunk = new byte[Math.Max((int)((backup.Length + 19) / 20), 4)];
                 long read = 0;
                 int n;
                 while ((n = await backup.ReadAtLeastAsync(chunk, chunk.Length, false, token)) > 0)
