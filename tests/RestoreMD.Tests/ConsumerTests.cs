@@ -1,8 +1,12 @@
 using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Diagnostics.HealthChecks;
+using RabbitMQ.Client;
 using RestoreMD.Messages;
 using TelteFen.RabbitMQ.RestoreMD.Contracts;
+using TelteFen.RabbitMQ.Utilities.DLQ;
 using Wolverine;
 using Xunit;
 
@@ -72,6 +76,26 @@ public class ConsumerTests
         Assert.Equal(deadBefore + 1, deadAfter);
         Assert.Single(ConsumerTestHandler.Received.OfType<RestoreMDPrunedMessage>(), m => m.FileName == "bad.zip");
         await consumer.StopAsync();
+    }
+
+    [Fact]
+    public async Task ConsumerFullSetup_HealthCheckAndDLQService_ConnectWithTls()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.Host.ConfigureRestoreMDConsumerFull(builder.Services, ["localhost:5671"], "guest", "guest");
+        await using var consumer = builder.Build();
+        var report = await consumer.Services.GetRequiredService<HealthCheckService>().CheckHealthAsync();
+        Assert.Equal(HealthStatus.Healthy, report.Entries["rabbitmq"].Status);
+
+        string errorQueue = RestoreMDQueues.Heartbeat + "_error";
+        await using var conn = await TestEnv.Connect();
+        await using var ch = await conn.CreateChannelAsync();
+        await ch.QueueDeclareAsync(errorQueue, true, false, false);
+        await ch.QueuePurgeAsync(errorQueue);
+        await ch.BasicPublishAsync("", errorQueue, System.Text.Encoding.UTF8.GetBytes("{}"));
+        var stats = await consumer.Services.GetRequiredService<DLQReprocessingService>().GetAllDLQStatsAsync([RestoreMDQueues.Heartbeat]);
+        await ch.QueueDeleteAsync(errorQueue);
+        Assert.Equal(1u, stats[errorQueue].MessageCount);
     }
 
     [Fact]

@@ -41,7 +41,7 @@ public static class RabbitMQServiceCollectionExtensions
             opt.UserName = options.UserName;
             opt.Password = options.Password;
             opt.UseSsl       = options.UseSsl;
-            opt.SslServerName= options.SslServerName;
+            opt.SslServerName= options.SslServerName ?? hostName;
             opt.MaxRetries = options.MaxRetries;
             opt.QueueNames = options.QueueNames;
         });
@@ -51,6 +51,8 @@ public static class RabbitMQServiceCollectionExtensions
             opt.Endpoints = options.Endpoints;
             opt.UserName = options.UserName;
             opt.Password = options.Password;
+            opt.UseSsl = options.UseSsl;
+            opt.SslServerName = options.SslServerName;
         });
 
         services.Configure<RabbitMQFailoverOptions>(opt =>

@@ -56,7 +56,9 @@ public class RabbitMQHealthCheck : IHealthCheck
                     };
 
                     // Apply TLS configuration for TLS endpoints
-                    var amqpEndpoints = RabbitMqTls.Resolve([(hostName, port)]);
+                    var amqpEndpoints = _options.UseSsl
+                        ? [new AmqpTcpEndpoint(hostName, port, new SslOption(_options.SslServerName ?? hostName, enabled: true))]
+                        : RabbitMqTls.Resolve([(hostName, port)]);
 
                     using var connection = await factory.CreateConnectionAsync(amqpEndpoints, cancellationToken);
                     using var channel = await connection.CreateChannelAsync();
@@ -156,4 +158,9 @@ public class RabbitMQHealthCheckOptions
 
     public string UserName { get; set; } = "guest";
     public string Password { get; set; } = "guest";
+
+    /// <summary>Connect every endpoint with TLS, as the consumer does, instead of through RabbitMqTls.Resolve.</summary>
+    public bool UseSsl { get; set; }
+    /// <summary>The TLS server name; the endpoint's host when not set.</summary>
+    public string? SslServerName { get; set; }
 }

@@ -50,7 +50,8 @@ public static class RestoreMDServiceCollectionExtensions
                 logger, messageTypeAssembly, consumerOptions);
         });
 
-        services.AddRestoreMDRabbitMQServices(endpoints, userName, password);
+        // The consumer always connects with TLS: the utilities connect the same way.
+        services.AddRestoreMDRabbitMQServices(endpoints, userName, password, options => options.UseSsl = true);
 
         return host;
     }
