@@ -1,15 +1,38 @@
+using System.Buffers;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.Json.Nodes;
 using HttpStandIn;
-using netDumbster.smtp;
 using SlackNet;
+using SmtpServer;
+using SmtpServer.Authentication;
+using SmtpServer.Protocol;
+using SmtpServer.Storage;
 using TelteFen.Tools;
 using Xunit;
 
 namespace RestoreMD.Tests;
 
-/// <summary>Status email and Slack post to the HTTP stand-in; SMTP mail to netDumbster.</summary>
+/// <summary>Status email and Slack post to the HTTP stand-in; SMTP mail to SmtpServer with STARTTLS.</summary>
 public class StatusTests
 {
+    private sealed class Inbox : MessageStore
+    {
+        public readonly List<string> Received = new();
+
+        public override Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
+        {
+            lock (Received) Received.Add(Encoding.UTF8.GetString(buffer.ToArray()));
+            return Task.FromResult(SmtpResponse.Ok);
+        }
+    }
+
+    private sealed class SendAccount : UserAuthenticator
+    {
+        public override Task<bool> AuthenticateAsync(ISessionContext context, string user, string password, CancellationToken cancellationToken) =>
+            Task.FromResult(user == "mailer" && password == "mail-pass");
+    }
+
     private static async Task<List<AcceptedRequest>> WaitFor(StandInServer server, int count)
     {
         for (int i = 0; i < 100 && server.Accepted.Count < count; i++) await Task.Delay(100);
@@ -70,21 +93,30 @@ public class StatusTests
     [Fact]
     public async Task SendMail_DeliversWithAttachments_AndSendEmailAzureRefusesWithoutRecipients()
     {
-        using var smtp = SimpleSmtpServer.Start(2526);
-        var settings = new Email.Settings { OutgoingServer = "127.0.0.1", OutgoingServerPort = 2526, IsHTML = false };
+        // the account may log in only after STARTTLS (the broker's certificate from the local CA)
+        var inbox = new Inbox();
+        var provider = new SmtpServer.ComponentModel.ServiceProvider();
+        provider.Add(inbox);
+        provider.Add(new SendAccount());
+        var certificate = X509Certificate2.CreateFromPemFile("/etc/rabbitmq/tls/server.pem", "/etc/rabbitmq/tls/server.key");
+        using var stop = new CancellationTokenSource();
+        _ = new SmtpServer.SmtpServer(new SmtpServerOptionsBuilder().ServerName("localhost")
+            .Endpoint(e => e.Port(2526).Certificate(certificate).AllowUnsecureAuthentication(false).AuthenticationRequired(true)).Build(), provider).StartAsync(stop.Token);
+        var settings = new Email.Settings { OutgoingServer = "localhost", OutgoingServerPort = 2526, IsHTML = false, SendAccount = "mailer", SendPassword = "mail-pass" };
         string file = Path.Combine(TestEnv.NewFolder("mail"), "report.txt");
         File.WriteAllText(file, "report body");
 
         Email.SendMail("one", "a@mail.example", null!, "with file", file, settings);
         Email.SendMail("two", "b@mail.example", new List<string> { "c@mail.example" }, "with stream", new MemoryStream("streamed"u8.ToArray()), "s.txt", settings);
 
-        Assert.Equal(2, smtp.ReceivedEmailCount);
-        var withFile = smtp.ReceivedEmail.Single(m => m.Subject == "with file");
-        Assert.Contains("report.txt", withFile.Data);
-        Assert.Contains(Convert.ToBase64String("report body"u8.ToArray()), withFile.Data);
-        var withStream = smtp.ReceivedEmail.Single(m => m.Subject == "with stream");
-        Assert.Contains("s.txt", withStream.Data);
-        Assert.Contains("c@mail.example", withStream.Data);
+        Assert.Equal(2, inbox.Received.Count);
+        var withFile = inbox.Received.Single(m => m.Contains("Subject: with file"));
+        Assert.Contains("report.txt", withFile);
+        Assert.Contains(Convert.ToBase64String("report body"u8.ToArray()), withFile);
+        var withStream = inbox.Received.Single(m => m.Contains("Subject: with stream"));
+        Assert.Contains("s.txt", withStream);
+        Assert.Contains("c@mail.example", withStream);
+        stop.Cancel();
 
         using var server = new StandInServer(5103);
         Email.AzureFunctionUrl = server.BaseUrl + "api/SendEmails";

@@ -86,12 +86,18 @@ namespace TelteFen.Tools
             //[send message]
             SmtpClient smtp = new SmtpClient(EmailSettings.OutgoingServer);
             smtp.Port = EmailSettings.OutgoingServerPort;
+            smtp.EnableSsl = true;
             smtp.Credentials = new NetworkCredential(EmailSettings.SendAccount, EmailSettings.SendPassword);
-            smtp.Send(message);
-
-            //[dispose]
-            message.Dispose();
-            smtp.Dispose();
+            try
+            {
+                smtp.Send(message);
+            }
+            finally
+            {
+                //[dispose]
+                message.Dispose();
+                smtp.Dispose();
+            }
         }
 
         public static void SendMail(
@@ -126,12 +132,18 @@ namespace TelteFen.Tools
             //[send message]
             SmtpClient smtp = new SmtpClient(EmailSettings.OutgoingServer);
             smtp.Port = EmailSettings.OutgoingServerPort;
+            smtp.EnableSsl = true;
             smtp.Credentials = new NetworkCredential(EmailSettings.SendAccount, EmailSettings.SendPassword);
-            smtp.Send(message);
-
-            //[dispose]
-            message.Dispose();
-            smtp.Dispose();
+            try
+            {
+                smtp.Send(message);
+            }
+            finally
+            {
+                //[dispose]
+                message.Dispose();
+                smtp.Dispose();
+            }
         }
 
         //[vanilla azure functions]
@@ -150,7 +162,7 @@ namespace TelteFen.Tools
             strBody ??= string.Empty;
             strHTMLContent ??= string.Empty;
             if (string.IsNullOrWhiteSpace(strHTMLContent))
-                strHTMLContent = $"<html><body><pre>{strBody}</pre></body></html>";
+                strHTMLContent = $"<html><body><pre>{WebUtility.HtmlEncode(strBody)}</pre></body></html>";
 
             var url = AzureFunctionUrl;
             var key = "<FUNCTION_KEY>";
