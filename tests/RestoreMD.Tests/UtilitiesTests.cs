@@ -45,12 +45,13 @@ public class UtilitiesTests
         Assert.Equal(2u, stats[orders + "_error"].MessageCount);
 
         await ch.QueueDeclareAsync("wolverine-dead-letter-queue", true, false, false);
+        await Send(ch, "wolverine-dead-letter-queue", "no-origin-first");
         await Send(ch, "wolverine-dead-letter-queue", "from-orders", new() { ["x-first-death-queue"] = Encoding.UTF8.GetBytes(orders) });
         await Send(ch, "wolverine-dead-letter-queue", "no-origin");
 
         var summary = await service.ProcessAllDLQsAsync([orders, "missing" + orders]);
 
-        Assert.Equal((1, 1, 0, 1), (summary.GlobalDLQStats.Requeued, summary.GlobalDLQStats.Skipped, summary.GlobalDLQStats.Deleted, (int)(await ch.QueueDeclarePassiveAsync("wolverine-dead-letter-queue")).MessageCount));
+        Assert.Equal((1, 2, 0, 2), (summary.GlobalDLQStats.Requeued, summary.GlobalDLQStats.Skipped, summary.GlobalDLQStats.Deleted, (int)(await ch.QueueDeclarePassiveAsync("wolverine-dead-letter-queue")).MessageCount));
         Assert.Equal((2, 1, 1), (summary.QueueDLQStats[orders].Processed, summary.QueueDLQStats[orders].Requeued, summary.QueueDLQStats[orders].Deleted));
         Assert.Equal(0, summary.QueueDLQStats["missing" + orders].Processed);
         Assert.Equal(2, summary.TotalRequeued);
@@ -63,6 +64,14 @@ public class UtilitiesTests
         Assert.Equal(new[] { ("from-orders", (object?)1), ("retry-me", 1) }, requeued.OrderBy(r => r.Item1));
         Assert.Equal(0u, (await ch.QueueDeclarePassiveAsync(orders + "_error")).MessageCount);
         await ch.QueueDeleteAsync("wolverine-dead-letter-queue");
+
+        // a requeue the broker can't route (its queue is gone) stays in the DLQ
+        await ch.QueueDeclareAsync("gone" + orders + "_error", true, false, false);
+        await Send(ch, "gone" + orders + "_error", "unroutable");
+        var gone = await service.ProcessDLQAsync("gone" + orders + "_error", "gone" + orders);
+        Assert.Equal((1, 0), (gone.Processed, gone.Requeued));
+        Assert.Equal(1u, (await service.GetAllDLQStatsAsync(["gone" + orders]))["gone" + orders + "_error"].MessageCount);
+        await ch.QueueDeleteAsync("gone" + orders + "_error");
     }
 
     [Fact]

@@ -43,9 +43,12 @@ public class RabbitMqStabilizationMonitor
     public void RecordConnectionFailure(string endpoint)
     {
         var health = _endpointHealth.GetOrAdd(endpoint, _ => new ConnectionHealthState());
-        health.IsCurrentlyConnected = false;
-        health.ConsecutiveFailures++;
-        health.LastFailureAt = DateTime.UtcNow;
+        lock (health)
+        {
+            health.IsCurrentlyConnected = false;
+            health.ConsecutiveFailures++;
+            health.LastFailureAt = DateTime.UtcNow;
+        }
 
         _logger?.LogWarning(
             "RabbitMQ connection failure to {Endpoint}. Consecutive failures: {FailureCount}",

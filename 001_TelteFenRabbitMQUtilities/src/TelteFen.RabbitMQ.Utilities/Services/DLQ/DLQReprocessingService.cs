@@ -63,7 +63,8 @@ public class DLQReprocessingService : IDisposable
                 _connection = await _factory.CreateConnectionAsync();
             }
             
-            _channel = await _connection.CreateChannelAsync();
+            // Confirms with tracking: a requeue the broker returns as unroutable throws instead of being lost
+            _channel = await _connection.CreateChannelAsync(new CreateChannelOptions(publisherConfirmationsEnabled: true, publisherConfirmationTrackingEnabled: true));
         }
     }
 
@@ -139,7 +140,8 @@ public class DLQReprocessingService : IDisposable
             _logger.LogInformation("Processing DLQ: {DLQName} for queue {OriginalQueue} with {MessageCount} messages", 
                 dlqName, originalQueueName, messageCount);
 
-            // Process messages one at a time
+            // Process messages one at a time; those left in the DLQ are nacked after the pass, so they are not fetched again in it
+            var leftInDlq = new List<ulong>();
             for (int i = 0; i < messageCount; i++)
             {
                 var result = await _channel.BasicGetAsync(dlqName, autoAck: false);
@@ -174,14 +176,17 @@ public class DLQReprocessingService : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    // If processing fails, NACK the message to put it back in the DLQ
-                    await _channel.BasicNackAsync(result.DeliveryTag, multiple: false, requeue: true);
+                    // If processing fails, NACK the message (after the pass) to put it back in the DLQ
+                    leftInDlq.Add(result.DeliveryTag);
                     _logger.LogError(ex, "Error processing message from DLQ {DLQName}", dlqName);
                 }
 
                 // Small delay between messages to avoid overwhelming the system
                 await Task.Delay(_options.ProcessingDelayMs);
             }
+
+            foreach (var deliveryTag in leftInDlq)
+                await _channel.BasicNackAsync(deliveryTag, multiple: false, requeue: true);
 
             _logger.LogInformation("DLQ {DLQName} processing complete. Processed: {Processed}, Requeued: {Requeued}, Deleted: {Deleted}", 
                 dlqName, stats.Processed, stats.Requeued, stats.Deleted);
@@ -228,7 +233,8 @@ public class DLQReprocessingService : IDisposable
             _logger.LogInformation("Processing global DLQ: {GlobalDLQ} with {MessageCount} messages", 
                 GlobalDLQName, messageCount);
 
-            // Process messages one at a time
+            // Process messages one at a time; those left in the DLQ are nacked after the pass, so they are not fetched again in it
+            var leftInDlq = new List<ulong>();
             for (int i = 0; i < messageCount; i++)
             {
                 var result = await _channel.BasicGetAsync(GlobalDLQName, autoAck: false);
@@ -273,7 +279,7 @@ public class DLQReprocessingService : IDisposable
                             // Log all headers for this message to aid investigation
                             LogMessageHeaders(result.BasicProperties, msgId);
 
-                            await _channel.BasicNackAsync(result.DeliveryTag, multiple: false, requeue: true);
+                            leftInDlq.Add(result.DeliveryTag);
                             stats.Skipped++;
                             _logger.LogWarning(
                                 "Message left in global DLQ - unable to determine original queue from headers. Message ID: {MessageId}",
@@ -283,14 +289,17 @@ public class DLQReprocessingService : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    // If processing fails, NACK the message to put it back in the DLQ
-                    await _channel.BasicNackAsync(result.DeliveryTag, multiple: false, requeue: true);
+                    // If processing fails, NACK the message (after the pass) to put it back in the DLQ
+                    leftInDlq.Add(result.DeliveryTag);
                     _logger.LogError(ex, "Error processing message from global DLQ");
                 }
 
                 // Small delay between messages to avoid overwhelming the system
                 await Task.Delay(_options.ProcessingDelayMs);
             }
+
+            foreach (var deliveryTag in leftInDlq)
+                await _channel.BasicNackAsync(deliveryTag, multiple: false, requeue: true);
         }
         catch (Exception ex)
         {
