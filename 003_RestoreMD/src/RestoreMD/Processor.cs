@@ -35,6 +35,8 @@ namespace RestoreMD
         // download, and reset to inactive once the download run ends.
         private static readonly Serilog.ILogger downloadProgressLog = Serilog.Log.ForContext("SourceContext", "RestoreMD.DownloadProgress");
         private static readonly string progressFilePath = @"C:\ProgramData\RestoreMD\Logs\CurrentProgress.json";
+        // 1 while a DownloadZipFiles run is in progress (the session's DownloadIsActive stays set across runs while files are outstanding)
+        private static int downloadRunning;
 
         private static void WriteDownloadProgress(string blobName, long bytesTransferred, long totalBytes, int percent, bool isActive)
         {
@@ -56,7 +58,7 @@ namespace RestoreMD
         public static async Task DownloadZipFiles()
         {
             // If a previous run's download is still active, don't start a second download on top of it.
-            if (Helpers.SessionSummary.DownloadIsActive)
+            if (Interlocked.Exchange(ref downloadRunning, 1) == 1)
             {
                 Console.WriteLine("DownloadZipFiles: a download is already in progress from an earlier run - skipping this invocation.");
                 Serilog.Log.Warning("DownloadZipFiles: a download is already in progress from an earlier run - skipping this invocation.");
@@ -82,7 +84,7 @@ namespace RestoreMD
 
                 // Mark the download session as started when there is anything left to download.
                 if (Helpers.BeginDownloadSessionIfNeeded(
-                    blobs.Any(b => b.Name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && !lstSuccessfulDownloads.Contains(b.Name))))
+                    blobs.Any(b => b.Name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && !lstSuccessfulDownloads.Contains(System.IO.Path.GetFileName(b.Name)))))
                 {
                     Serilog.Log.Warning("Download session started");
                 }
@@ -91,7 +93,7 @@ namespace RestoreMD
                 {
                     if (blob.Name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (lstSuccessfulDownloads.Contains(blob.Name) == false)
+                        if (lstSuccessfulDownloads.Contains(System.IO.Path.GetFileName(blob.Name)) == false)
                         {
                             Console.WriteLine("Downloading --> " + blob.Name);
                             Serilog.Log.Warning("Downloading --> " + blob.Name);
@@ -127,8 +129,6 @@ namespace RestoreMD
                                 new Azure.Storage.Blobs.Models.BlobDownloadToOptions { ProgressHandler = progress });
 
                             //before moving on check that the file downloaded matches the size of the file in azure
-                            await AddSuccessfulDownloadToList(System.IO.Path.GetFileName(blob.Name));
-
                             DirectoryInfo directory = new DirectoryInfo(Helpers.dicConfig["ZipDownloadPath"].ToString());
 
                             List<FileInfo> files = directory.GetFiles().Where(x => x.Name == System.IO.Path.GetFileName(blob.Name)).ToList();
@@ -138,6 +138,7 @@ namespace RestoreMD
                                 if (blob.Properties.ContentLength == retriveFile.Length)
                                 {
                                     // Unzip download (file sizes match what Azure says)
+                                    await AddSuccessfulDownloadToList(System.IO.Path.GetFileName(blob.Name));
                                     Helpers.RecordFileDownloaded();
                                     Console.WriteLine("    [Downloading] UnZipping File --> " + blob.Name);
                                     Serilog.Log.Warning("    [Downloading] UnZipping File --> " + blob.Name);
@@ -180,7 +181,7 @@ namespace RestoreMD
                 // Mark the download session complete once nothing remains outstanding.
                 List<string> lstSuccessfulDownloadsAfter = await GetSuccessfulDownloadList();
                 if (Helpers.EndDownloadSessionIfDrained(
-                    blobs.Any(b => b.Name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && !lstSuccessfulDownloadsAfter.Contains(b.Name))))
+                    blobs.Any(b => b.Name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && !lstSuccessfulDownloadsAfter.Contains(System.IO.Path.GetFileName(b.Name)))))
                 {
                     var summary = Helpers.SessionSummary;
                     Serilog.Log.Warning("Download session completed — {FilesDownloaded} file(s) downloaded, started {StartTime}",
@@ -201,6 +202,7 @@ namespace RestoreMD
             {
                 // Mark the progress file idle once the run has ended (successfully or not).
                 WriteDownloadProgress(string.Empty, 0L, 0L, 0, isActive: false);
+                Interlocked.Exchange(ref downloadRunning, 0);
             }
         }
 
@@ -387,7 +389,7 @@ namespace RestoreMD
 
                 SortedDictionary<DateTime, string> dicSorted = new SortedDictionary<DateTime, string>();
                 ConcurrentDictionary<DateTime, string> dicToProcess = Helpers.dicStatus.DeepCopy() ?? new ConcurrentDictionary<DateTime, string>();
-                Helpers.dicStatus.Clear();
+                foreach (var key in dicToProcess.Keys) Helpers.dicStatus.TryRemove(key, out _);
 
                 // Session summary is supplemental context, not distinct events - its own keys would
                 // otherwise sort oldest above the already newest-first milestone list.
@@ -450,7 +452,7 @@ namespace RestoreMD
 
                 SortedDictionary<DateTime, string> dicSorted = new SortedDictionary<DateTime, string>();
                 ConcurrentDictionary<DateTime, string> dicToProcess = Helpers.dicStatus.DeepCopy() ?? new ConcurrentDictionary<DateTime, string>();
-                Helpers.dicStatus.Clear();
+                foreach (var key in dicToProcess.Keys) Helpers.dicStatus.TryRemove(key, out _);
 
                 // Session summary is supplemental context, not distinct events - its own keys would
                 // otherwise sort oldest above the already newest-first milestone list.
@@ -579,7 +581,7 @@ namespace RestoreMD
             mm = sDate.Substring(4, 2);
             dd = sDate.Substring(6, 2);
 
-            if (DateOnly.TryParse($"{mm}/{dd}/{yyyy}", out DateOnly dBackUpDate))
+            if (DateOnly.TryParse($"{mm}/{dd}/{yyyy}", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateOnly dBackUpDate))
 
             {
                 return dBackUpDate;
