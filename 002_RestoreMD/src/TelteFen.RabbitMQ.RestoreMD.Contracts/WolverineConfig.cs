@@ -142,7 +142,7 @@ public static class WolverineRabbitMQExtensions
         System.Reflection.Assembly? includeAssembly = null)
     {
         opts.UseRuntimeCompilation();
-        opts.ConfigureWolverinePublisher(endpoints, null, includeAssembly);
+        opts.ConfigureWolverinePublisher(endpoints, sqliteDbPath, includeAssembly);
         opts.ConfigureRestoreMDPublisher();
 
         return opts;
