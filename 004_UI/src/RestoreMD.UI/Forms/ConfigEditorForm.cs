@@ -142,6 +142,7 @@ internal partial class ConfigEditorForm : Form
         try
         {
             JObject section = new();
+            bool parseFailed = false;
 
             try
             {
@@ -150,6 +151,7 @@ internal partial class ConfigEditorForm : Form
             catch (Exception ex)
             {
                 SetConfigStatus($"Parse error: {ex.Message}", isError: true);
+                parseFailed = true;
             }
 
             textBoxSiteName.Text              = section.Value<string>("SiteName") ?? String.Empty;
@@ -176,10 +178,11 @@ internal partial class ConfigEditorForm : Form
             textBoxRabbitMQPassword.Text      = section.Value<string>("RabbitMQPassword") ?? String.Empty;
 
             UpdateSqlCredentialFieldsEnabled();
-            SetConfigStatus(File.Exists(SettingsFile)
-                    ? SettingsFile
-                    : $"Settings file not found — a new file will be created on Save: {SettingsFile}",
-                isError: false);
+            if (!parseFailed)
+                SetConfigStatus(File.Exists(SettingsFile)
+                        ? SettingsFile
+                        : $"Settings file not found — a new file will be created on Save: {SettingsFile}",
+                    isError: false);
         }
         finally
         {
@@ -438,6 +441,7 @@ internal partial class ConfigEditorForm : Form
         try
         {
             _scheduleJson = new JObject();
+            bool parseFailed = false;
 
             try
             {
@@ -446,6 +450,7 @@ internal partial class ConfigEditorForm : Form
             catch (Exception ex)
             {
                 SetSchedulesStatus($"Parse error: {ex.Message}", isError: true);
+                parseFailed = true;
             }
 
             dataGridViewSchedules.Rows.Clear();
@@ -457,9 +462,10 @@ internal partial class ConfigEditorForm : Form
                 dataGridViewSchedules.Rows.Add(jobId, cron, active);
             }
 
-            SetSchedulesStatus(File.Exists(SettingsFile) ? SettingsFile
-                : "Settings file not found — default schedules shown; a new file will be created on Save.",
-                isError: false);
+            if (!parseFailed)
+                SetSchedulesStatus(File.Exists(SettingsFile) ? SettingsFile
+                    : "Settings file not found — default schedules shown; a new file will be created on Save.",
+                    isError: false);
         }
         finally
         {
