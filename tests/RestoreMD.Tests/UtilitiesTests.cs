@@ -51,7 +51,7 @@ public class UtilitiesTests
 
         var summary = await service.ProcessAllDLQsAsync([orders, "missing" + orders]);
 
-        Assert.Equal((1, 2, 0, 2), (summary.GlobalDLQStats.Requeued, summary.GlobalDLQStats.Skipped, summary.GlobalDLQStats.Deleted, (int)(await ch.QueueDeclarePassiveAsync("wolverine-dead-letter-queue")).MessageCount));
+        Assert.Equal((1, 2, 0, 2), (summary.GlobalDLQStats.Requeued, summary.GlobalDLQStats.Skipped, summary.GlobalDLQStats.Deleted, (int)(await service.GetAllDLQStatsAsync())["wolverine-dead-letter-queue"].MessageCount));
         Assert.Equal((2, 1, 1), (summary.QueueDLQStats[orders].Processed, summary.QueueDLQStats[orders].Requeued, summary.QueueDLQStats[orders].Deleted));
         Assert.Equal(0, summary.QueueDLQStats["missing" + orders].Processed);
         Assert.Equal(2, summary.TotalRequeued);
@@ -68,6 +68,7 @@ public class UtilitiesTests
         // a requeue the broker can't route (its queue is gone) stays in the DLQ
         await ch.QueueDeclareAsync("gone" + orders + "_error", true, false, false);
         await Send(ch, "gone" + orders + "_error", "unroutable");
+        while ((await ch.QueueDeclarePassiveAsync("gone" + orders + "_error")).MessageCount == 0) await Task.Delay(50);
         var gone = await service.ProcessDLQAsync("gone" + orders + "_error", "gone" + orders);
         Assert.Equal((1, 0), (gone.Processed, gone.Requeued));
         Assert.Equal(1u, (await service.GetAllDLQStatsAsync(["gone" + orders]))["gone" + orders + "_error"].MessageCount);
