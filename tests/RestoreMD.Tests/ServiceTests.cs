@@ -123,7 +123,7 @@ public class ServiceTests
                 ["RabbitMQEndpoints"] = "localhost:5672", ["RabbitMQUserName"] = "guest", ["RabbitMQPassword"] = "guest"
             }
         }.ToString());
-        var dll = Path.Combine(TestEnv.RepoRoot(), "003_RestoreMD", "bin", "Debug", "net10.0", "RestoreMD.dll");
+        var dll = Path.Combine(TestEnv.RepoRoot(), "RestoreMD", "bin", "Debug", "net10.0", "RestoreMD.dll");
         using var service = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\"") { WorkingDirectory = workDir, RedirectStandardOutput = true })!;
         try
         {
