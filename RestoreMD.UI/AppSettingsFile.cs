@@ -17,12 +17,12 @@ internal static class AppSettingsFile
 
     public static JObject ReadRoot()
     {
-        if (!File.Exists("C:\\ProgramData\\RestoreMD\\appsettings.json"))
+        if (!File.Exists(RestoreMDPaths.AppSettingsFilePath))
         {
             return new JObject();
         }
 
-        var raw = ReadText("C:\\ProgramData\\RestoreMD\\appsettings.json");
+        var raw = ReadText(RestoreMDPaths.AppSettingsFilePath);
         return string.IsNullOrWhiteSpace(raw) ? new JObject() : JObject.Parse(raw);
     }
 
@@ -33,7 +33,7 @@ internal static class AppSettingsFile
 
     public static void Write(JObject root)
     {
-        Directory.CreateDirectory("C:\\ProgramData\\RestoreMD");
-        File.WriteAllText("C:\\ProgramData\\RestoreMD\\appsettings.json", root.ToString(Formatting.Indented));
+        Directory.CreateDirectory(RestoreMDPaths.RootPath);
+        File.WriteAllText(RestoreMDPaths.AppSettingsFilePath, root.ToString(Formatting.Indented));
     }
 }

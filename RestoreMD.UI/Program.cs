@@ -7,8 +7,8 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
-        Directory.CreateDirectory("C:\\ProgramData\\RestoreMD");
-        Directory.CreateDirectory("C:\\ProgramData\\RestoreMD\\Logs");
+        Directory.CreateDirectory(RestoreMDPaths.RootPath);
+        Directory.CreateDirectory(RestoreMDPaths.LogPath);
         var openConfig = args.Contains("--configure", StringComparer.OrdinalIgnoreCase);
         ApplicationConfiguration.Initialize();
         Application.Run(new TrayApplicationContext(openConfig));

@@ -256,7 +256,7 @@ public static class Helpers
                 throw;
             }
 
-            Log.Error(ex, "ReadConfigFile: could not read {File} - keeping the current settings", "C:\\ProgramData\\RestoreMD\\appsettings.json");
+            Log.Error(ex, "ReadConfigFile: could not read {File} - keeping the current settings", RestoreMDPaths.AppSettingsFilePath);
             return Task.CompletedTask;
         }
 
@@ -311,7 +311,7 @@ public static class Helpers
 
     public static string StatusFilePath(bool bFilenameOnly = false)
     {
-        string path = "C:\\ProgramData\\RestoreMD\\Logs\\StatusFile.json";
+        string path = RestoreMDPaths.StatusFilePath;
         return bFilenameOnly ? Path.GetFileName(path) : path;
     }
 

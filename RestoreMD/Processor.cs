@@ -16,8 +16,6 @@ using RestoreMD.Messages;
 using SlackNet;
 using SlackNet.Blocks;
 using SlackNet.WebApi;
-using TelteFen.Tools;
-using System.Text;
 using Hangfire;
 using Hangfire.Server;
 
@@ -34,7 +32,7 @@ namespace RestoreMD
         // Rewritten at every 5% milestone of a blob transfer with the current progress of the
         // download, and reset to inactive once the download run ends.
         private static readonly Serilog.ILogger downloadProgressLog = Serilog.Log.ForContext("SourceContext", "RestoreMD.DownloadProgress");
-        private static readonly string progressFilePath = @"C:\ProgramData\RestoreMD\Logs\CurrentProgress.json";
+        private static readonly string progressFilePath = RestoreMDPaths.ProgressFilePath;
         // 1 while a DownloadZipFiles run is in progress (the session's DownloadIsActive stays set across runs while files are outstanding)
         private static int downloadRunning;
 
@@ -552,7 +550,7 @@ namespace RestoreMD
 
         public static async Task AddSuccessfulDownloadToList(string fileToAdd)
         {
-            string logFile = @"C:\ProgramData\RestoreMD\Logs\SuccessfulDownloads.json";
+            string logFile = RestoreMDPaths.SuccessfulDownloadsLogPath;
             var lstDownloads = await GetSuccessfulDownloadList();
             lstDownloads.Add(fileToAdd);
             await System.IO.File.WriteAllTextAsync(logFile, Newtonsoft.Json.JsonConvert.SerializeObject(lstDownloads));
@@ -560,7 +558,7 @@ namespace RestoreMD
 
         public static async Task AddSuccessfulRestoredLogToList(string fileToAdd)
         {
-            string logFile = @"C:\ProgramData\RestoreMD\Logs\SuccessfulRestoreLogs.json";
+            string logFile = RestoreMDPaths.SuccessfulRestoreLogsPath;
             var lstRestoredLogs = await GetSuccessfulRestoredLogsList();
             lstRestoredLogs.Add(fileToAdd);
             await System.IO.File.WriteAllTextAsync(logFile, Newtonsoft.Json.JsonConvert.SerializeObject(lstRestoredLogs));
@@ -596,7 +594,7 @@ namespace RestoreMD
 
         public static async Task<List<string>> GetSuccessfulDownloadList()
         {
-            string logFile = @"C:\ProgramData\RestoreMD\Logs\SuccessfulDownloads.json";
+            string logFile = RestoreMDPaths.SuccessfulDownloadsLogPath;
             if (System.IO.File.Exists(logFile))
             {
                 string retString = await System.IO.File.ReadAllTextAsync(logFile);
@@ -611,7 +609,7 @@ namespace RestoreMD
 
         public static async Task<List<string>> GetSuccessfulRestoredLogsList()
         {
-            string logFile = @"C:\ProgramData\RestoreMD\Logs\SuccessfulRestoreLogs.json";
+            string logFile = RestoreMDPaths.SuccessfulRestoreLogsPath;
             if (System.IO.File.Exists(logFile))
             {
                 string retString = await System.IO.File.ReadAllTextAsync(logFile);

@@ -12,13 +12,13 @@ using RestoreMD;
 try
 {
     // Ensure log folder exists - crucial for service account
-    Directory.CreateDirectory(@"C:\ProgramData\RestoreMD\Logs");
+    Directory.CreateDirectory(RestoreMDPaths.LogPath);
 
     // Ensure DB folder exists
-    Directory.CreateDirectory(@"C:\ProgramData\RestoreMD\DB");
+    Directory.CreateDirectory(RestoreMDPaths.DbPath);
 
     Log.Logger = new LoggerConfiguration()
-        .WriteTo.File(@"C:\ProgramData\RestoreMD\Logs\Log_.txt", Serilog.Events.LogEventLevel.Verbose, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: 1073741824, rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14)
+        .WriteTo.File(RestoreMDPaths.SerilogLogFilePath, Serilog.Events.LogEventLevel.Verbose, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: 1073741824, rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14)
         .WriteTo.HumioSink(new HumioSinkConfiguration
         {
             IngestToken = "YOUR_HUMIO_INGEST_TOKEN",
@@ -65,7 +65,7 @@ try
             return new RabbitMqEndpoint(host, port, rabbitUserName, rabbitPassword);
         }).ToList();
 
-        builder.Host.ConfigureRestoreMDPublisherFull(rabbitMqEndpoints, @"C:\ProgramData\RestoreMD\DB\wolverine_messages.db", typeof(Program).Assembly);
+        builder.Host.ConfigureRestoreMDPublisherFull(rabbitMqEndpoints, RestoreMDPaths.WolverineDbPath, typeof(Program).Assembly);
     }
 
     int listenPort = int.TryParse(Helpers.dicConfig["ListenPort"], out int port) && port > 0 && port < 65536 ? port : 62018;
@@ -90,7 +90,7 @@ try
     builder.Services.AddEndpointsApiExplorer();
     builder.Services.AddSwaggerGen();
     // Configure Hangfire with file-based SQLite storage
-    builder.Services.AddHangfire(x => x.UseSQLiteStorage(@"C:\ProgramData\RestoreMD\DB\RestoreMD.db3", new SQLiteStorageOptions
+    builder.Services.AddHangfire(x => x.UseSQLiteStorage(RestoreMDPaths.HangfireDbPath, new SQLiteStorageOptions
         {
             AutoVacuumSelected = SQLiteStorageOptions.AutoVacuum.FULL
         }).UseSimpleAssemblyNameTypeSerializer().UseRecommendedSerializerSettings()

@@ -445,7 +445,7 @@ internal partial class ConfigEditorForm : Form
 
             try
             {
-                _scheduleJson = AppSettingsFile.GetEffectiveSection(AppSettingsFile.ReadRoot())["Jobs"] as JObject ?? new JObject();
+                _scheduleJson = AppSettingsFile.GetEffectiveSection(AppSettingsFile.ReadRoot())[AppSettingsFile.JobsName] as JObject ?? new JObject();
             }
             catch (Exception ex)
             {
@@ -498,7 +498,7 @@ internal partial class ConfigEditorForm : Form
 
             JObject root = AppSettingsFile.ReadRoot();
             JObject section = AppSettingsFile.GetEffectiveSection(root);
-            section["Jobs"] = _scheduleJson;
+            section[AppSettingsFile.JobsName] = _scheduleJson;
             root[AppSettingsRootKey] = section;
             AppSettingsFile.Write(root);
 
